@@ -35,6 +35,9 @@ namespace KinectRecordingTest
         /// </summary>
         public void InitializeKinectRecorder()
         {
+            // Let the recorder's hotkey filter see this window's keys
+            System.Windows.Forms.Integration.WindowsFormsHost.EnableWindowsFormsInterop();
+
             // Start the KinectRecorderInterface Object
             recorder = new KinectRecorderInterface();
             recorder.InitializeSensor(ImageResolution.Resolution320x240, ImageResolution.Resolution640x480);

@@ -304,6 +304,7 @@ namespace KinectTools.Recording
                 if (!string.IsNullOrEmpty(fileName))
                 { tempRecords.Add(fileName); }
             }
+            tempRecords.Sort();
             return tempRecords;
         }
         private void InitializeKinect(RuntimeOptions runtimeOptions, ImageResolution depthResolution)
