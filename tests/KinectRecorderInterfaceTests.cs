@@ -59,6 +59,7 @@ namespace KinectTools.Recording.Tests
             Pump(() => depthFrame != null);
             Assert.Equal(640, depthFrame.Image.Width);
             Assert.Null(colorFrame);
+            depthOnly.Unitialize();
         }
 
         [Fact]
@@ -149,7 +150,7 @@ namespace KinectTools.Recording.Tests
             var heads = new List<float>();
             recorder.PlaybackSkeletonDataReady += (sender, e) => heads.Add(e.serializableSkeletonData.Joints[(int)JointID.Head].Position.X);
 
-            recorder.PlabackRate = 10;
+            recorder.PlabackRate = 5;
             var watch = Stopwatch.StartNew();
             recorder.StartPlayback();
             Pump(() => heads.Count == 1);
@@ -161,7 +162,7 @@ namespace KinectTools.Recording.Tests
             recorder.PlayPausePlayback();
             Pump(() => recorder.Status == KinectRecorderStatus.Idle);
             Assert.Equal(new[] { 1f, 2f, 3f }, heads);
-            Assert.True(watch.ElapsedMilliseconds >= 500);
+            Assert.True(watch.ElapsedMilliseconds >= 800);
 
             heads.Clear();
             recorder.StartPlayback("recording_002.dat");
