@@ -55,19 +55,20 @@ namespace KinectTools.Recording.Example
 
         private static void recorder_DepthFrameReady(object sender, ImageFrameReadyEventArgs imageFrameArgs)
         {
-            if (!depthShown)
-            {
-                depthShown = true;
-                Console.WriteLine("Depth frame: {0}x{1}", imageFrameArgs.ImageFrame.Image.Width, imageFrameArgs.ImageFrame.Image.Height);
-            }
+            ShowFirstFrame("Depth", imageFrameArgs.ImageFrame, ref depthShown);
         }
 
         private static void recorder_ImageFrameReady(object sender, ImageFrameReadyEventArgs imageFrameArgs)
         {
-            if (!colorShown)
+            ShowFirstFrame("Colour", imageFrameArgs.ImageFrame, ref colorShown);
+        }
+
+        private static void ShowFirstFrame(string stream, ImageFrame frame, ref bool shown)
+        {
+            if (!shown)
             {
-                colorShown = true;
-                Console.WriteLine("Colour frame: {0}x{1}", imageFrameArgs.ImageFrame.Image.Width, imageFrameArgs.ImageFrame.Image.Height);
+                shown = true;
+                Console.WriteLine("{0} frame: {1}x{2}", stream, frame.Image.Width, frame.Image.Height);
             }
         }
 
