@@ -121,7 +121,7 @@ namespace Microsoft.Research.Kinect.Nui
     public class ImageStream
     {
         private readonly int bytesPerPixel;
-        private ImageResolution? resolution;
+        private ImageFrame blankFrame;
 
         internal ImageStream(int bytesPerPixel)
         {
@@ -130,17 +130,17 @@ namespace Microsoft.Research.Kinect.Nui
 
         public void Open(ImageStreamType streamType, int poolSize, ImageResolution resolution, ImageType imageType)
         {
-            this.resolution = resolution;
+            int width = resolution == ImageResolution.Resolution320x240 ? 320 : 640;
+            var image = new PlanarImage { Width = width, Height = width * 3 / 4, BytesPerPixel = bytesPerPixel };
+            image.Bits = new byte[image.Width * image.Height * bytesPerPixel];
+            blankFrame = new ImageFrame { Image = image };
         }
 
         internal void RaiseFrame(Runtime sender, EventHandler<ImageFrameReadyEventArgs> frameReady)
         {
-            if (resolution != null && frameReady != null)
+            if (blankFrame != null && frameReady != null)
             {
-                int width = resolution == ImageResolution.Resolution320x240 ? 320 : 640;
-                var image = new PlanarImage { Width = width, Height = width * 3 / 4, BytesPerPixel = bytesPerPixel };
-                image.Bits = new byte[image.Width * image.Height * bytesPerPixel];
-                frameReady(sender, new ImageFrameReadyEventArgs { ImageFrame = new ImageFrame { Image = image } });
+                frameReady(sender, new ImageFrameReadyEventArgs { ImageFrame = blankFrame });
             }
         }
     }
