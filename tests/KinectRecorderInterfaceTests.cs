@@ -14,7 +14,7 @@ namespace KinectTools.Recording.Tests
     /// <summary>
     /// Drives KinectRecorderInterface as a WinForms program does: the sensor stand-in's frames and the playback
     /// timer reach it through this thread's messages. Every recorder keeps its hotkey filter for the rest of the
-    /// process, so each test's folder holds an empty take for F8 to load when a later test presses it.
+    /// process, so a later test's keys reach it too; each test's folder holds an empty take to play.
     /// </summary>
     public class KinectRecorderInterfaceTests
     {
@@ -76,6 +76,7 @@ namespace KinectTools.Recording.Tests
             var withoutSensor = NewRecorder();
             withoutSensor.InitializeSensor(ImageResolution.Resolution320x240);
             Assert.Equal(KinectRecorderStatus.Idle, withoutSensor.Status);
+            withoutSensor.Unitialize();
         }
 
         [Fact]
@@ -133,6 +134,7 @@ namespace KinectTools.Recording.Tests
             recorder.RecordDirectory = directory + "other/";
             Assert.Equal(new[] { "recording_005.dat" }, recorder.ExistingRecords);
             recorder.RecordDirectory = directory;
+            Assert.Empty(new KinectRecorderInterface(directory + "new/").ExistingRecords);
         }
 
         [Fact]
@@ -169,9 +171,13 @@ namespace KinectTools.Recording.Tests
             Pump(() => heads.Count == 1);
             recorder.StopPlayback();
             Assert.Equal(KinectRecorderStatus.Idle, recorder.Status);
-            recorder.StartPlayback("recording_002.dat");
+            recorder.StartPlayback(directory + "recording_002.dat");
             Pump(() => recorder.Status == KinectRecorderStatus.Idle);
             Assert.Equal(new[] { 1f, 1f, 2f, 3f }, heads);
+
+            var withoutRecordings = new KinectRecorderInterface(directory + "empty/");
+            withoutRecordings.StartPlayback();
+            Assert.Equal(KinectRecorderStatus.Idle, withoutRecordings.Status);
         }
 
         [Fact]

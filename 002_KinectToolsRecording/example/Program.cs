@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Windows.Forms;
 using KinectTools.Recording;
 using Microsoft.Research.Kinect.Nui;
@@ -21,7 +20,6 @@ namespace KinectTools.Recording.Example
         public static void Main(string[] args)
         {
             string recordDirectory = args.Length > 0 ? args[0] : "./Recordings/";
-            Directory.CreateDirectory(recordDirectory);
             var window = new Form { Text = "KinectTools.Recording example: F9 F10 F8 F7", Width = 400, Height = 100 };
 
             recorder = new KinectRecorderInterface(recordDirectory);

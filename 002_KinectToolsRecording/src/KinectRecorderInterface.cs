@@ -91,7 +91,7 @@ namespace KinectTools.Recording
 
         public void StartPlayback()
         {
-            if ((status == KinectRecorderStatus.Idle) && (status != KinectRecorderStatus.NotConnected))
+            if ((status == KinectRecorderStatus.Idle) && (status != KinectRecorderStatus.NotConnected) && (playbackName != null))
             {
                 status = KinectRecorderStatus.Loading;
 
@@ -108,7 +108,7 @@ namespace KinectTools.Recording
             if ((status == KinectRecorderStatus.Idle) && (status != KinectRecorderStatus.NotConnected))
             {
                 status = KinectRecorderStatus.Loading;
-                if (filePath.Contains("//"))
+                if (filePath.Contains("//") || Path.IsPathRooted(filePath))
                 {
                     playbackSkeleton.LoadFromFile(filePath);
                 }
@@ -170,7 +170,8 @@ namespace KinectTools.Recording
 
         public void Unitialize()
         {
-            nui.Uninitialize();
+            if (nui != null)
+            { nui.Uninitialize(); }
         }
 
         ////////////////////////////////////////////// Properties ////////////////////////////////////////////////////////
@@ -294,6 +295,7 @@ namespace KinectTools.Recording
         private List<string> GetExistingRecords(string specificDirectory)
         {
             var tempRecords = new List<string>();
+            Directory.CreateDirectory(specificDirectory);
             var directoryFiles = Directory.GetFiles(specificDirectory, "*.dat");
             var pattern = new Regex(@"recording_\d{3}.dat");
 
