@@ -362,12 +362,10 @@ namespace KinectTools.Recording
         private void nui_SkeletonFrameReady(object sender, SkeletonFrameReadyEventArgs e)
         {
             SkeletonFrame allSkeletons = e.SkeletonFrame;
-            SkeletonData data;
             if (status == KinectRecorderStatus.Recording)
             {
-                foreach (SkeletonData _data in allSkeletons.Skeletons)
+                foreach (SkeletonData data in allSkeletons.Skeletons)
                 {
-                    data = _data;
                     if (data != null)
                     {
                         if (data.TrackingState == SkeletonTrackingState.Tracked)
