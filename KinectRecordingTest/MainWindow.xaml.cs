@@ -92,13 +92,13 @@ namespace KinectRecordingTest
             {
                 
                 // Head
-                setEclipsePos(HeadEclipse, skeleton.Joints[JointID.Head]);
+                setEllipsePos(HeadEllipse, skeleton.Joints[JointID.Head]);
 
                 //left Hand
-                setEclipsePos(LeftHandEclipse, skeleton.Joints[JointID.HandLeft]);
+                setEllipsePos(LeftHandEllipse, skeleton.Joints[JointID.HandLeft]);
                 
                 //right hand
-                setEclipsePos(RightHandEclipse, skeleton.Joints[JointID.HandRight]);
+                setEllipsePos(RightHandEllipse, skeleton.Joints[JointID.HandRight]);
 
             }
 
@@ -119,9 +119,9 @@ namespace KinectRecordingTest
             if (skeleton != null)
             {
                 // Draw the skeletons
-                setEclipsePos(HeadEclipse, skeleton.Joints[(int)JointID.Head]);
-                setEclipsePos(LeftHandEclipse, skeleton.Joints[(int)JointID.HandLeft]);
-                setEclipsePos(RightHandEclipse, skeleton.Joints[(int)JointID.HandRight]);
+                setEllipsePos(HeadEllipse, skeleton.Joints[(int)JointID.Head]);
+                setEllipsePos(LeftHandEllipse, skeleton.Joints[(int)JointID.HandLeft]);
+                setEllipsePos(RightHandEllipse, skeleton.Joints[(int)JointID.HandRight]);
                                 
             }
 
@@ -135,7 +135,7 @@ namespace KinectRecordingTest
         /// </summary>
         /// <param name="ellipse"></param>
         /// <param name="joint"></param>
-        private void setEclipsePos(Ellipse ellipse, Joint joint)
+        private void setEllipsePos(Ellipse ellipse, Joint joint)
         {
             Joint scaledJoint = joint.ScaleTo((int)canvas1.Width-300, (int)canvas1.Height, .5f,.8f);
             Canvas.SetLeft(ellipse, scaledJoint.Position.X);
